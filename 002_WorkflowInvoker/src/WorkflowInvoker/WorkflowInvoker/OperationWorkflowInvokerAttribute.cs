@@ -53,10 +53,10 @@ namespace WelvaLix.Lib
             else
             {
                 if (string.IsNullOrEmpty(xamlPath))
-                    xamlPath = "..\\..";
+                    xamlPath = Path.Combine("..", "..");
 
                 if (!Path.HasExtension(xamlPath))
-                    xamlPath = string.Format("{0}\\{1}.{2}.xaml", Path.GetFullPath(xamlPath), description.DeclaringContract.ContractType.FullName, description.Name);
+                    xamlPath = Path.Combine(Path.GetFullPath(xamlPath), string.Format("{0}.{1}.xaml", description.DeclaringContract.ContractType.FullName, description.Name));
 
                 if (!File.Exists(xamlPath))
                     throw new FileNotFoundException(xamlPath);
