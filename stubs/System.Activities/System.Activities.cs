@@ -56,7 +56,8 @@ namespace System.Activities
 
         static readonly Evaluator Compiler = new Evaluator(new CompilerContext(new CompilerSettings(), new ConsoleReportPrinter()));
 
-        static readonly HashSet<Assembly> Referenced = new HashSet<Assembly>() { typeof(object).Assembly };
+        // the assemblies that the Evaluator references by itself, then those that the arguments' types added
+        static readonly HashSet<string> Referenced = new HashSet<string>() { "mscorlib", "System", "System.Xml", "System.Core", "Microsoft.CSharp" };
 
         public static WorkflowElement Load(Stream stream)
         {
@@ -89,7 +90,7 @@ namespace System.Activities
                 code.AppendFormat("a[{0}] = {1}; ", i, workflow.Arguments[i].Name);
             lock (Compiler)
             {
-                foreach (Assembly assembly in workflow.Arguments.Select(a => a.Type.Assembly).Where(Referenced.Add))
+                foreach (Assembly assembly in workflow.Arguments.Select(a => a.Type.Assembly).Where(a => Referenced.Add(a.GetName().Name)))
                     Compiler.ReferenceAssembly(assembly);
                 workflow.Body = (Action<object[]>)Compiler.Evaluate(code.Append("})").ToString());
             }
