@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.ServiceModel;
+using System.ServiceModel.Dispatcher;
 using WelvaLix.Lib;
 using WelvaLix.Test;
 using Xunit;
@@ -12,6 +13,9 @@ namespace Tests
     {
         [OperationContract]
         string Divide(int dividend, int divisor, out int remainder);
+
+        [OperationContract]
+        void Remainder(int dividend, int divisor, out int remainder);
 
         [OperationContract(AsyncPattern = true)]
         IAsyncResult BeginTwice(int n, AsyncCallback callback, object state);
@@ -27,6 +31,12 @@ namespace Tests
         {
             remainder = 0;
             return null;
+        }
+
+        [OperationWorkflowInvoker(XamlPath = "Xaml/Tests.ICalc.Divide.xaml")]
+        public void Remainder(int dividend, int divisor, out int remainder)
+        {
+            remainder = 0;
         }
 
         [OperationWorkflowInvoker(XamlPath = "Xaml")]
@@ -58,6 +68,8 @@ namespace Tests
                 int remainder;
                 Assert.Equal("3", calc.Divide(17, 5, out remainder));
                 Assert.Equal(2, remainder);
+                calc.Remainder(23, 5, out remainder);
+                Assert.Equal(3, remainder);
             });
         }
 
@@ -65,6 +77,17 @@ namespace Tests
         public void BeginEndOperationsAnswerTheWorkflowsRetval()
         {
             ConsoleServiceTests.Serve<ICalc>(typeof(Calc), calc => Assert.Equal(42, calc.EndTwice(calc.BeginTwice(21, null, null))));
+
+            // as a dispatcher calls it: the dispatcher's callback reads back its own state
+            var host = new ServiceHost(typeof(Calc), ConsoleServiceTests.FreeAddress());
+            host.Open();
+            IOperationInvoker invoker = ((ChannelDispatcher)host.ChannelDispatchers[0]).Endpoints[0].DispatchRuntime.Operations["Twice"].Invoker;
+            var state = new object();
+            IAsyncResult result = invoker.InvokeBegin(new Calc(), new object[] { 5 }, null, state);
+            Assert.Same(state, result.AsyncState);
+            object[] outputs;
+            Assert.Equal(10, invoker.InvokeEnd(new Calc(), out outputs, result));
+            host.Abort();
         }
 
         [Fact]

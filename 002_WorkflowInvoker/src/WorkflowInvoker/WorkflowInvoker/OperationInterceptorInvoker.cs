@@ -39,13 +39,13 @@ namespace WelvaLix.Lib
         {
             Dictionary<string, object> inArguments = InArguments(OperationDescription.BeginMethod, inputs);
             WorkflowInvoker wfInvoker = new WorkflowInvoker(Activity);
-            return wfInvoker.BeginInvoke(inArguments, Timeout, callback, wfInvoker);
+            return wfInvoker.BeginInvoke(inArguments, Timeout, callback, state);
         }
 
         object IOperationInvoker.InvokeEnd(object instance, out object[] outputs, IAsyncResult result)
         {
             outputs = new object[0];
-            var wfInvoker = result.AsyncState as WorkflowInvoker;
+            var wfInvoker = new WorkflowInvoker(Activity);
             var outArguments = wfInvoker.EndInvoke(result);
             var retval = OutArguments(OperationDescription.EndMethod, out outputs, outArguments);
             return retval;
@@ -68,12 +68,12 @@ namespace WelvaLix.Lib
         private object OutArguments(MethodInfo mi, out object[] outputs, IDictionary<string, object> outArguments)
         {
             outputs = new object[0];
-            if (OperationDescription.IsOneWay || mi.ReturnType == typeof(void) || !outArguments.ContainsKey("_retval"))
-                return null;
             string[] outputParameterName = mi.GetParameters().Where(pi => pi.IsOut).Select(pi => pi.Name).ToArray();
             outputs = new object[outputParameterName.Count()];
             for (int i = 0; i < outputParameterName.Count(); i++)
                 outputs[i] = outArguments.FirstOrDefault(e => e.Key == outputParameterName[i]).Value;
+            if (OperationDescription.IsOneWay || mi.ReturnType == typeof(void) || !outArguments.ContainsKey("_retval"))
+                return null;
             return outArguments["_retval"];
         }
     }

@@ -71,7 +71,7 @@ namespace WelvaLix.Lib
             // validate method params <-> activity args
             MethodInfo synchronousCallMethod = description.SyncMethod != null ? description.SyncMethod : description.BeginMethod;
 
-            foreach (var parameter in synchronousCallMethod.GetParameters().Where(pi => !pi.IsOut && !pi.IsRetval))
+            foreach (var parameter in synchronousCallMethod.GetParameters().Where(pi => !pi.IsOut && !pi.IsRetval && (description.SyncMethod != null || pi.Position < synchronousCallMethod.GetParameters().Length - 2)))
             {
                 if (rootActivity.GetArguments().FirstOrDefault(e => e.Direction == ArgumentDirection.In && e.Type == parameter.ParameterType && e.Name == parameter.Name) == null)
                     throw new ArgumentException(string.Format("Missing input argument in the xaml '{0}'", xamlPath), parameter.Name);
