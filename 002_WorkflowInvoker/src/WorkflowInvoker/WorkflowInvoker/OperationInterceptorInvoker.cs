@@ -67,7 +67,6 @@ namespace WelvaLix.Lib
 
         private object OutArguments(MethodInfo mi, out object[] outputs, IDictionary<string, object> outArguments)
         {
-            outputs = new object[0];
             string[] outputParameterName = mi.GetParameters().Where(pi => pi.IsOut).Select(pi => pi.Name).ToArray();
             outputs = new object[outputParameterName.Count()];
             for (int i = 0; i < outputParameterName.Count(); i++)
