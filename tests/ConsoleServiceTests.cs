@@ -15,7 +15,7 @@ namespace Tests
         public ConsoleServiceTests()
         {
             // as the program starts: from its bin/Debug, two levels below the folder of its workflows
-            Directory.SetCurrentDirectory(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../001_WorkflowConsoleTester/src/WorkflowConsoleTester/bin/Debug"));
+            Directory.SetCurrentDirectory(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../WorkflowConsoleTester/src/WorkflowConsoleTester/bin/Debug"));
         }
 
         [Fact]

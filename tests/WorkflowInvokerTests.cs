@@ -98,7 +98,7 @@ namespace Tests
             Assert.Equal(Path.Combine(empty, "Tests.ICalc.Divide.xaml"), Assert.Throws<FileNotFoundException>(() => Open(typeof(Calc), empty)).Message);
 
             // a file: that XAML, whatever the operation, checked against its parameters and return type
-            string division = Path.Combine(Folder, "../001_WorkflowConsoleTester/src/WorkflowConsoleTester/WelvaLix.Test.ITest.DivisionOfIntegers.xaml");
+            string division = Path.Combine(Folder, "../WorkflowConsoleTester/src/WorkflowConsoleTester/WelvaLix.Test.ITest.DivisionOfIntegers.xaml");
             ArgumentException e = Assert.Throws<ArgumentException>(() => Open(typeof(Test), division));
             Assert.Equal("name", e.ParamName);
             Assert.Contains(division, e.Message);
