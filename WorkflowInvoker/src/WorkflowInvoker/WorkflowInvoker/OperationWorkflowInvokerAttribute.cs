@@ -69,16 +69,16 @@ namespace WelvaLix.Lib
                 throw new InvalidOperationException("The Activity is not root of the workflow");
 
             // validate method params <-> activity args
-            MethodInfo synchronousCallMethod = description.SyncMethod != null ? description.SyncMethod : description.BeginMethod;
+            MethodInfo inputMethodInfo = description.SyncMethod != null ? description.SyncMethod : description.BeginMethod;
 
-            foreach (var parameter in synchronousCallMethod.GetParameters().Where(pi => !pi.IsOut && !pi.IsRetval && (description.SyncMethod != null || pi.Position < synchronousCallMethod.GetParameters().Length - 2)))
+            foreach (var parameter in inputMethodInfo.GetParameters().Where(pi => !pi.IsOut && !pi.IsRetval && (description.SyncMethod != null || pi.Position < inputMethodInfo.GetParameters().Length - 2)))
             {
                 if (rootActivity.GetArguments().FirstOrDefault(e => e.Direction == ArgumentDirection.In && e.Type == parameter.ParameterType && e.Name == parameter.Name) == null)
                     throw new ArgumentException(string.Format("Missing input argument in the xaml '{0}'", xamlPath), parameter.Name);
             }
 
-            MethodInfo asynchronousCalMethodInfo = description.SyncMethod != null ? description.SyncMethod : description.EndMethod;
-            foreach (var parameter in asynchronousCalMethodInfo.GetParameters().Where(pi => pi.IsOut))
+            MethodInfo outputMethodInfo = description.SyncMethod != null ? description.SyncMethod : description.EndMethod;
+            foreach (var parameter in outputMethodInfo.GetParameters().Where(pi => pi.IsOut))
             {
                 if (rootActivity.GetArguments().FirstOrDefault(e => e.Direction == ArgumentDirection.Out && e.Type.FullName == parameter.ParameterType.FullName.TrimEnd('&') && e.Name == parameter.Name) == null)
                     throw new ArgumentException(string.Format("Missing output argument in the xaml '{0}'", xamlPath), parameter.Name);
