@@ -27,12 +27,10 @@ namespace WelvaLix.Lib
 
         object IOperationInvoker.Invoke(object instance, object[] inputs, out object[] outputs)
         {
-            outputs = new object[0];
             MethodInfo mi = OperationDescription.SyncMethod;
             Dictionary<string, object> inArguments = InArguments(mi, inputs);
             IDictionary<string, object> arguments = WorkflowInvoker.Invoke(Activity, inArguments, Timeout);
-            object retval = OutArguments(mi, out outputs, arguments);
-            return retval;
+            return OutArguments(mi, out outputs, arguments);
         }
 
         IAsyncResult IOperationInvoker.InvokeBegin(object instance, object[] inputs, AsyncCallback callback, object state)
@@ -44,11 +42,9 @@ namespace WelvaLix.Lib
 
         object IOperationInvoker.InvokeEnd(object instance, out object[] outputs, IAsyncResult result)
         {
-            outputs = new object[0];
             var wfInvoker = new WorkflowInvoker(Activity);
             var outArguments = wfInvoker.EndInvoke(result);
-            var retval = OutArguments(OperationDescription.EndMethod, out outputs, outArguments);
-            return retval;
+            return OutArguments(OperationDescription.EndMethod, out outputs, outArguments);
         }
 
         bool IOperationInvoker.IsSynchronous
